@@ -1,0 +1,7 @@
+namespace CoreApi.Services
+{
+    public interface IAppConfigProvider
+    {
+        AppConfiguration GetAppConfiguration();
+    }
+}
