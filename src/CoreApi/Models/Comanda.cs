@@ -19,7 +19,7 @@ namespace CoreApi.Models
         }
 
         public Comanda(int id, int numero, DateTime data, int idAtendente, int idCliente, float subTotal,
-            float desconto, float total, string cancelado, string status, string travada, int idComandaPai, int numeroComandaPai, int? mesa)
+            float desconto, float total, string cancelado, string status, string travada, int idComandaPai, int numeroComandaPai, int? mesa = null)
         {
             Id = id;
             Numero = numero;

@@ -54,13 +54,13 @@ public class ComandaItens
 		string impresso,
 		int produto_id_ref,
 		string ite_md5,
-		int localEstoque,
-		int idAtendente,
-		string nomeAtendente,
-		string hora,
-		int cmdImpGrupo,
-		string statusCoz,
-		string obsEntrega)
+		int localEstoque = 0,
+		int idAtendente = 0,
+		string nomeAtendente = null,
+		string hora = null,
+		int cmdImpGrupo = 0,
+		string statusCoz = null,
+		string obsEntrega = null)
 	{
 		IdComanda = idComanda;
 		Ordem = ordem;

@@ -35,7 +35,7 @@ namespace CoreApi.Models
                 {
                     if (Program.AppConfiguration.Sistema.Equals(1) || Program.AppConfiguration.Sistema.Equals(3))
                     {
-                        cmdFb.CommandText = "SELECT FIN_ID,FIN_NOME FROM TB_FINALIZADORAS WHERE FIN_ID IN (" + Program.AppConfiguration.FormaPagamentos + ") ORDER BY FIN_ID";
+                        cmdFb.CommandText = "SELECT 1,FIN_NOME,FIN_ID FROM TB_FINALIZADORAS WHERE FIN_ID IN (" + Program.AppConfiguration.FormaPagamentos + ") ORDER BY FIN_ID";
                     }
                     else
                     {
