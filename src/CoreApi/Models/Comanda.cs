@@ -695,7 +695,7 @@ namespace CoreApi.Models
             {
                 if (Program.AppConfiguration.Sistema.Equals(1) || Program.AppConfiguration.Sistema.Equals(3))
                 {
-                    cmdFb.CommandText = "SELECT PD.pre_id,pre_nr_dav_pedido,pre_data_emissao,ven_id,cli_id,pre_sub_total,pre_desconto,pre_vlr_total,pre_flag_c,pre_flag_p,pre_md5 as flag_usu,0 as idcomandapai, 0 as numerocomandapai FROM TB_PVENDA_DAVPED PD left join TB_PVENDA_DAVPED_FIN PDF on PDF.pre_id = PD.pre_id where PD.pre_flag_p ='N' and PD.pre_flag_c = 'N' and PD.pre_tpo_dav_pedido = 'C' and PDF.pre_id is null ;";
+                    cmdFb.CommandText = "SELECT PD.pre_id,pre_nr_dav_pedido,pre_data_emissao,ven_id,cli_id,pre_sub_total,pre_desconto,pre_vlr_total,pre_flag_c,pre_flag_p,pre_md5 as flag_usu,0 as idcomandapai, 0 as numerocomandapai FROM TB_PVENDA_DAVPED PD left join TB_PVENDA_DAVPED_FIN PDF on PDF.pre_id = PD.pre_id where PD.pre_flag_p ='N' and PD.pre_flag_c = 'N' and PD.pre_tpo_dav_pedido = 'C' and PDF.pre_id is null and coalesce(PD.pre_md5,'') <> '' ;";
                 }
                 else
                 {
