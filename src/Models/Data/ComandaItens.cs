@@ -87,7 +87,10 @@ public class ComandaItens
 	
 	public async Task InsereTodosItensComanda(ComandaItens[] comandaItens, FbTransaction fbT)
 	{
-		Conn conn = new Conn { fbConnection = fbT.Connection};
+		// Sem transação do chamador, usa (e fecha ao final) uma conexão própria
+		using Conn propria = fbT == null ? new Conn() : null;
+		Conn conn = propria ?? new Conn { fbConnection = fbT.Connection};
+		propria?.fbConnection.Open();
 		using var cmdFb = conn.fbConnection.CreateCommand();
 		cmdFb.CommandType = System.Data.CommandType.Text;
 		cmdFb.Connection = conn.fbConnection;
