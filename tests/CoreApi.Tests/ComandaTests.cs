@@ -23,8 +23,9 @@ public class ComandaTests(ApiFixture fx)
         INSERT INTO COMANDA_ITENS (CMD_ID, MOVINCR, CODIPRO, QUANT, PRECO_UN, VALOR_TOTAL, FLAG_C) VALUES (7, 1, 100, 1, 4, 4, 'N');
         INSERT INTO COMANDA_ITENS (CMD_ID, MOVINCR, CODIPRO, QUANT, PRECO_UN, VALOR_TOTAL, FLAG_C) VALUES (7, 2, 100, 3, 4, 12, 'N')";
 
-    // Pedidos 1 (aberto, travado por USU03, com um item), 2 (aberto), 3 (pago), 4 (cancelado)
-    const string Comandas1 = @"INSERT INTO TB_PRODUTOS VALUES (500, 'X-Burguer', 4, 20, 18, '1');
+    // Pedidos 1 (aberto, travado por USU03, com um item), 2 (aberto, com um item pesado: 2 + código 5012 + ...), 3 (pago), 4 (cancelado)
+    const string Comandas1 = @"INSERT INTO TB_PRODUTOS VALUES (500, 'X-Burguer', 4, 20, 18, '1'); INSERT INTO TB_PRODUTOS VALUES (50128, 'Queijo kg', 4, 50, 0, '2');
+        INSERT INTO TB_PVENDA_DAVPED_ITENS (PRE_ID, ITE_NR_SEQ_ITEM, PRO_ID, ITE_QTD_ITEM, ITE_VLR_UNIT, ITE_VLR_TOTAL_ITEM) VALUES (2, 1, 2501200012345, 0.5, 50, 25);
         INSERT INTO TB_PVENDA_DAVPED (PRE_ID, PRE_NR_DAV_PEDIDO, PRE_DATA_EMISSAO, PRE_SUB_TOTAL, PRE_FLAG_C, PRE_FLAG_P, PRE_TPO_DAV_PEDIDO, PRE_MD5) VALUES (1, 30, '2026-12-10', 18, 'N', 'N', 'C', 'USU03');
         INSERT INTO TB_PVENDA_DAVPED (PRE_ID, PRE_NR_DAV_PEDIDO, PRE_DATA_EMISSAO, PRE_FLAG_C, PRE_FLAG_P, PRE_TPO_DAV_PEDIDO, PRE_MD5) VALUES (2, 31, '2026-12-10', 'N', 'N', 'C', '');
         INSERT INTO TB_PVENDA_DAVPED (PRE_ID, PRE_NR_DAV_PEDIDO, PRE_DATA_EMISSAO, PRE_FLAG_C, PRE_FLAG_P, PRE_TPO_DAV_PEDIDO) VALUES (3, 32, '2026-12-10', 'N', 'N', 'C');
@@ -72,6 +73,7 @@ public class ComandaTests(ApiFixture fx)
         Assert.Equal("USU03", (await fx.Json("api/Comanda/1"))[0]["travada"].ToString());
         Assert.Equal(new[] { 1 }, Ids(await fx.Json("api/Comanda/GetTravadas")));
         Assert.Equal("X-Burguer", (await fx.Json("api/Comanda/1/Item"))[0]["descricao"].ToString());
+        Assert.Equal("Queijo kg", (await fx.Json("api/Comanda/2/Item"))[0]["descricao"].ToString());
     }
 
     [Fact]
