@@ -392,7 +392,7 @@ namespace CoreApi.Controllers
         //DELETE api/comanda/id
         [HttpDelete("{id}")]
         [Authorize(Roles = "app,developer")]
-        public async void DeleteComanda(int id)
+        public async Task DeleteComanda(int id)
         {
             Comanda cmd = new Comanda();
             await cmd.ExcluiComanda(id);
@@ -401,7 +401,7 @@ namespace CoreApi.Controllers
         //DELETE api/comanda/id/item
         [HttpDelete("{id}/Item")]
         [Authorize(Roles = "app,developer")]
-        public async void DeleteTodosItensComanda(int id)
+        public async Task DeleteTodosItensComanda(int id)
         {
             ComandaItens cmdi = new ComandaItens();
             await cmdi.ExcluiTodosItensComanda(id);

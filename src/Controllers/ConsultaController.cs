@@ -27,7 +27,7 @@ namespace CoreApi.Controllers
     [Authorize(Roles = "app,developer")]
     public Consulta Post([FromBody]PostParametersConsulta value)
     {
-      if (value.Key.Equals("CONSULTA_KEY_PLACEHOLDER"))
+      if ("CONSULTA_KEY_PLACEHOLDER".Equals(value?.Key))
       {
         Conn conn = new Conn();
         Consulta cs = conn.GetConsulta(value.Empresa, value.Barcode);

@@ -68,14 +68,6 @@ public class ApiFixture : IDisposable
         return new FbCommand(sql, conn).ExecuteScalar();
     }
 
-    // Espera um pouco pelo que a API grava depois de responder
-    public void Espera(string sql, object esperado)
-    {
-        for (var i = 0; i < 50 && !Equals(Escalar(sql), esperado); i++)
-            Thread.Sleep(100);
-        Assert.Equal(esperado, Escalar(sql));
-    }
-
     public async Task<JsonNode> Json(string url) => JsonNode.Parse(await Client.GetStringAsync(url));
 
     public async Task<JsonNode> Post(string url, object corpo)

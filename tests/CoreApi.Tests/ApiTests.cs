@@ -27,6 +27,8 @@ public class ApiTests(ApiFixture fx)
 
         var errado = await fx.Client.PostAsJsonAsync("api/autorizador", new { Username = "developer", Password = "x" });
         Assert.Equal(HttpStatusCode.NotFound, errado.StatusCode);
+        var guardada = await fx.Client.PostAsJsonAsync("api/autorizador", new { Username = "developer", Password = Program.Configuration["Usuarios:1:Password"] });
+        Assert.Equal(HttpStatusCode.NotFound, guardada.StatusCode);
 
         var anonimo = await fx.Factory.CreateClient().GetAsync("api/Categorias");
         Assert.Equal(HttpStatusCode.Unauthorized, anonimo.StatusCode);

@@ -73,6 +73,7 @@ public class CatalogoTests(ApiFixture fx)
             var produto = Assert.Single((await fx.Json(url)).AsArray());
             Assert.Equal(("100", 7.5, 1, 5), (produto["id"].ToString(), (double)produto["preco"], (int)produto["idCategoria"], (int)produto["idSubcategoria"]));
         }
+        Assert.Equal("7891000000014", (await fx.Json("api/Produtos"))[0]["barcode"].ToString());
         Assert.Empty((await fx.Json("api/Produtos/GetByLocalEstoque/11")).AsArray());
         Assert.Equal("[101]", (await fx.Json("api/Produtos/GetStopVenda")).ToJsonString());
 
@@ -81,7 +82,7 @@ public class CatalogoTests(ApiFixture fx)
             INSERT INTO TB_PRODUTOS VALUES (500, 'X-Burguer', 4, 20, 18, '1'); INSERT INTO TB_PRODUTOS VALUES (501, 'X-Salada', 4, 8, 0, '2');
             INSERT INTO TB_PRODUTOS VALUES (502, 'X-Oculto', 5, 8, 0, '3')");
         var lista = (await fx.Json("api/Produtos")).AsArray();
-        Assert.Equal(new[] { ("500", 18.0, 4), ("501", 8.0, 4) }, lista.Select(x => (x["id"].ToString(), (double)x["preco"], (int)x["idCategoria"])));
+        Assert.Equal(new[] { ("500", 18.0, 4, "1"), ("501", 8.0, 4, "2") }, lista.Select(x => (x["id"].ToString(), (double)x["preco"], (int)x["idCategoria"], x["barcode"].ToString())));
         Assert.Equal(new[] { "500" }, Ids(await fx.Json("api/Produtos/GetByDescricao/Burg")));
         Assert.Equal(new[] { "501" }, Ids(await fx.Json("api/Produtos/GetById/501")));
     }

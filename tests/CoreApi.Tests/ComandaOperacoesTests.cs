@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 
@@ -67,13 +68,25 @@ public class ComandaOperacoesTests(ApiFixture fx)
     {
         fx.Inicia(2);
         fx.Executa(Entregas);
-        await fx.Client.DeleteAsync("api/Comanda/1");
-        await fx.Client.DeleteAsync("api/Comanda/1/Item");
-        fx.Espera("SELECT COUNT(*) FROM COMANDA_ITENS WHERE CMD_ID = 1", 0L);
+        (await fx.Client.DeleteAsync("api/Comanda/1")).EnsureSuccessStatusCode();
+        (await fx.Client.DeleteAsync("api/Comanda/1/Item")).EnsureSuccessStatusCode();
+        Assert.Equal(0L, fx.Escalar("SELECT COUNT(*) FROM COMANDA_ITENS WHERE CMD_ID = 1"));
         Assert.Equal(1L, fx.Escalar("SELECT COUNT(*) FROM COMANDA_CAB WHERE CMD_ID = 1"));
         Assert.Equal(1L, fx.Escalar("SELECT COUNT(*) FROM COMANDA_ITENS WHERE CMD_ID = 2"));
-        await fx.Client.DeleteAsync("api/Comanda/1");
-        fx.Espera("SELECT COUNT(*) FROM COMANDA_CAB WHERE CMD_ID = 1", 0L);
+        (await fx.Client.DeleteAsync("api/Comanda/1")).EnsureSuccessStatusCode();
+        Assert.Equal(0L, fx.Escalar("SELECT COUNT(*) FROM COMANDA_CAB WHERE CMD_ID = 1"));
+
+        // Banco fora do ar: a exclusão responde com erro, não com sucesso
+        Program.AppConfiguration.ConnectionString = fx.ConnectionString.Replace(".fdb", "-ausente.fdb");
+        try
+        {
+            Assert.Equal(HttpStatusCode.InternalServerError, (await fx.Client.DeleteAsync("api/Comanda/2")).StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, (await fx.Client.DeleteAsync("api/Comanda/2/Item")).StatusCode);
+        }
+        finally
+        {
+            Program.AppConfiguration.ConnectionString = fx.ConnectionString;
+        }
     }
 
     [Fact]
@@ -161,6 +174,10 @@ public class ComandaOperacoesTests(ApiFixture fx)
         Assert.Equal("34.00:1.00:33.00", fx.Escalar("SELECT CAST(PRE_SUB_TOTAL AS NUMERIC(9,2)) || ':' || CAST(PRE_DESCONTO AS NUMERIC(9,2)) || ':' || CAST(PRE_VLR_TOTAL AS NUMERIC(9,2)) FROM TB_PVENDA_DAVPED WHERE PRE_ID = 1"));
         Assert.Equal(0L, fx.Escalar("SELECT COUNT(*) FROM TB_PVENDA_DAVPED_ITENS WHERE PRE_ID = 2"));
         Assert.Equal(0L, fx.Escalar("SELECT COUNT(*) FROM TB_PVENDA_DAVPED WHERE PRE_ID = 2"));
+
+        fx.Executa("INSERT INTO TB_PVENDA_DAVPED (PRE_ID, PRE_NR_DAV_PEDIDO, PRE_DATA_EMISSAO, PRE_SUB_TOTAL, PRE_DESCONTO, PRE_VLR_TOTAL, PRE_FLAG_C, PRE_FLAG_P, PRE_TPO_DAV_PEDIDO) VALUES (3, 36, '2026-12-10', 0, 0, 0, 'N', 'N', 'C')");
+        Assert.True((bool)await fx.Post("api/Comanda/TransferirComanda", new { idComandaOld = 1, idComandaNew = 3, numeroNew = 36 }));
+        Assert.Equal("1:500:- 2:501:2 3:502:2", fx.Escalar("SELECT LIST(ITE_NR_SEQ_ITEM || ':' || PRO_ID || ':' || COALESCE(PRO_ID_REF, '-'), ' ') FROM (SELECT * FROM TB_PVENDA_DAVPED_ITENS WHERE PRE_ID = 3 ORDER BY ITE_NR_SEQ_ITEM)"));
     }
 
     [Fact]

@@ -113,6 +113,11 @@ public class ComandaTests(ApiFixture fx)
         var outras = Assert.Single((await fx.Json("api/Comanda/Grupo/1/6")).AsArray());
         Assert.Equal(7, (int)outras["comanda"]["id"]);
         Assert.Equal(new[] { 4f, 12f }, outras["comandaItens"].AsArray().Select(x => (float)x["valorTotal"]));
+
+        fx.Inicia(1);
+        fx.Executa(Comandas1);
+        var pedido = Assert.Single((await fx.Json("api/Comanda/Grupo/2/0")).AsArray());
+        Assert.Equal((2, "Queijo kg", 25f), ((int)pedido["comanda"]["id"], pedido["comandaItens"][0]["descricao"].ToString(), (float)pedido["comandaItens"][0]["valorTotal"]));
     }
 
     [Theory]

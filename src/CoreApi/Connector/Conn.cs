@@ -66,7 +66,7 @@ namespace CoreApi.Connector
             {
                 using (FbCommand fbCommand = fbConnection.CreateCommand())
                 {
-                    fbCommand.CommandText = "select (select digitoverificador from geradvean13(Trim(cb.cod_barr))) as barcode, p.codipro as codigo,p.descricao,p.codigru as idgrupo,g.nomegru as nomegrupo,p.codisgr as idsubgrupo,p.nomesgr as nomesubgrupo from produtos p inner join cod_barr cb on cb.codipro = p.codipro inner join grupos g on g.codigru = p.codigru left join subgrupo sg on g.codisgr = p.codisgr where coalesce(p.atides,'A') = @ativo";
+                    fbCommand.CommandText = "select (select digitoverificador from geradvean13(Trim(cb.cod_barr))) as barcode, p.codipro as codigo,p.descricao,p.codigru as idgrupo,g.nomegru as nomegrupo,p.codisgr as idsubgrupo,p.nomesgr as nomesubgrupo from produtos p inner join cod_barr cb on cb.codipro = p.codipro inner join grupos g on g.codigru = p.codigru left join subgrupo sg on (sg.codigru = p.codigru and sg.codisgr = p.codisgr) where coalesce(p.atides,'A') = @ativo";
                     fbCommand.CommandType = CommandType.Text;
                     fbCommand.Connection = fbConnection;
                     fbCommand.Parameters.AddWithValue("@empresa", Empresa);
@@ -89,7 +89,7 @@ namespace CoreApi.Connector
                         }
                         catch
                         {
-                            //Nothing to do here at this moment
+                            throw;
                         }
                     }
                     fbConnection.Close();

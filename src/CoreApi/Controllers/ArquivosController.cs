@@ -22,7 +22,7 @@ namespace CoreApi.Controllers
         [HttpPost]
         public List<ArqRede> Post([FromBody] PostParametersListarArq value)
         {
-            if (value.Key.Equals("<API_KEY>"))
+            if ("<API_KEY>".Equals(value?.Key))
             {
                 List<ArqRede> view = new List<ArqRede>();
                 string caminhoRede = appConfiguration.Value.DiretorioRede;
@@ -53,7 +53,7 @@ namespace CoreApi.Controllers
         [HttpPost]
         public List<ArqNotaColeta> Post([FromBody] PostParametersCarregarArquivo value)
         {
-            if (value.Key.Equals("<API_KEY>"))
+            if ("<API_KEY>".Equals(value?.Key))
             {
                 try
                 {
@@ -68,6 +68,8 @@ namespace CoreApi.Controllers
                         while ((linha = sr.ReadLine()) != null)
                         {
                             var colunasArquivo = linha.Split(",");
+                            if (colunasArquivo.Length < 2)
+                                continue;
                             listCompras.Add(new ArqNotaColeta(
                                 value.File.Substring(0, value.File.IndexOf(".TXT", StringComparison.OrdinalIgnoreCase)),
                                 colunasArquivo[0],
@@ -90,7 +92,7 @@ namespace CoreApi.Controllers
         [HttpPost]
         public bool Post([FromBody] PostParametersDeletarArquivo value)
         {
-            if (value.Key.Equals("<API_KEY>"))
+            if ("<API_KEY>".Equals(value?.Key))
             {
                 try
                 {
@@ -112,7 +114,7 @@ namespace CoreApi.Controllers
         [HttpPost]
         public bool Post([FromBody] PostParametersSalvarArquivo value)
         {
-            if (value.Key.Equals("<API_KEY>"))
+            if ("<API_KEY>".Equals(value?.Key))
             {
                 try
                 {

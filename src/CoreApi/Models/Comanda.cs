@@ -105,7 +105,7 @@ namespace CoreApi.Models
             Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + " Iniciando Gravação Comanda ... ");
             Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + " Comanda:" + JsonConvert.SerializeObject(comanda));
 
-            var Context = new SQLiteDbContext();
+            await using var Context = new SQLiteDbContext();
             var reqComanda = await Context.Requisicoes.FindAsync(comanda.IdRequisicao);
 
             if(reqComanda == null)
@@ -423,7 +423,7 @@ namespace CoreApi.Models
             }
             catch
             {
-                return 0;
+                throw;
             }
         }
 
@@ -602,7 +602,7 @@ namespace CoreApi.Models
                                 cmdFb.Parameters.AddWithValue("@total", comandaInfo.Total);
                                 await cmdFb.ExecuteNonQueryAsync();
 
-                                cmdFb.CommandText = "SELECT MAX(ITE_NR_SEQ_ITEM) FROM TB_PVENDA_DAVPED_ITENS where pre_id = @idNew ; ";
+                                cmdFb.CommandText = "SELECT COALESCE(MAX(ITE_NR_SEQ_ITEM),0) FROM TB_PVENDA_DAVPED_ITENS where pre_id = @idNew ; ";
                                 cmdFb.Parameters.Clear();
 
                                 cmdFb.Parameters.AddWithValue("@idNew", idComandaNew);
@@ -886,7 +886,7 @@ namespace CoreApi.Models
             using (Conn conn = new Conn())
             using (var cmdFb = conn.fbConnection.CreateCommand())
             {
-                cmdFb.CommandText = "SELECT id FROM RES_PULSEIRAS WHERE NRO_CHIP  DNRO = @numero;";
+                cmdFb.CommandText = "SELECT id FROM RES_PULSEIRAS WHERE NRO_CHIP = @numero;";
                 cmdFb.CommandType = System.Data.CommandType.Text;
                 cmdFb.Connection = conn.fbConnection;
 
@@ -895,9 +895,9 @@ namespace CoreApi.Models
 
                 conn.fbConnection.Open();
 
-                var aff = await cmdFb.ExecuteNonQueryAsync();
+                var id = await cmdFb.ExecuteScalarAsync();
                 
-                return aff;
+                return id == null ? 0 : Convert.ToInt32(id);
             }
         }
 

@@ -27,7 +27,7 @@ namespace CoreApi.Models
                 using (FbCommand cmdFb = conn.fbConnection.CreateCommand())
                 {
                     if(Program.AppConfiguration.Sistema.Equals(1) || Program.AppConfiguration.Sistema.Equals(3)) {
-                        cmdFb.CommandText = "SELECT pre_id,pre_nr_dav_pedido,pre_data_emissao,ven_id,cli_id,pre_sub_total,pre_desconto,pre_vlr_total,pre_flag_c,pre_flag_p,pre_md5 as flag_usu,0 as idcomandapai, 0 as numerocomandapai FROM TB_PVENDA_DAVPED where pre_id = @id and pre_flag_p ='N' and pre_flag_c = 'N' and pre_tpo_dav_pedido = 'C' ;";
+                        cmdFb.CommandText = "SELECT PD.pre_id,pre_nr_dav_pedido,pre_data_emissao,ven_id,cli_id,pre_sub_total,pre_desconto,pre_vlr_total,pre_flag_c,pre_flag_p,pre_md5 as flag_usu,0 as idcomandapai, 0 as numerocomandapai, I.PRE_ID,I.ITE_NR_SEQ_ITEM,I.PRO_ID,P.PRO_DESCRICAO,I.ITE_QTD_ITEM,I.ITE_VLR_UNIT,I.ITE_DESCONTO_ITEM,I.ITE_VLR_TOTAL_ITEM,I.ITE_FLAG_C,I.ITE_OBSERVACAO,I.ITE_IMPRESSO,I.PRO_ID_REF,I.ITE_MD5 FROM TB_PVENDA_DAVPED PD inner join TB_PVENDA_DAVPED_ITENS I on I.pre_id = PD.pre_id left join TB_PRODUTOS P on p.pro_id = CASE WHEN char_length(i.pro_id)>6 AND SUBSTRING(i.pro_id FROM 1 FOR 1)='2' THEN (Trim(SUBSTRING(i.pro_id FROM 2 FOR 4)) || (SELECT trim(po_digito) FROM sp_digito_ean13(Trim(SUBSTRING(i.pro_id FROM 2 FOR 4))))) ELSE i.pro_id END where PD.pre_id = @id and pre_flag_p ='N' and pre_flag_c = 'N' and pre_tpo_dav_pedido = 'C' ORDER BY I.ITE_NR_SEQ_ITEM ;";
                     }
                     else
                     {
@@ -136,7 +136,7 @@ namespace CoreApi.Models
                             await reader.IsDBNullAsync(21) ? "" : await reader.GetFieldValueAsync<string>(21),// string flagC, 
                             await reader.IsDBNullAsync(22) ? "" : await reader.GetFieldValueAsync<string>(22),// string observacao, 
                             await reader.IsDBNullAsync(23) ? "" : await reader.GetFieldValueAsync<string>(23),// string flagI, 
-                            await reader.IsDBNullAsync(24) ? 0 : 0,// int movincrRef,
+                            await reader.IsDBNullAsync(24) ? 0 : await reader.GetFieldValueAsync<int>(24),// int movincrRef,
                             await reader.IsDBNullAsync(25) ? "" : await reader.GetFieldValueAsync<string>(25),// string md5
                             await reader.IsDBNullAsync(26) ? 0 : await reader.GetFieldValueAsync<int>(26),// int localEstoque,
                             await reader.IsDBNullAsync(27) ? 0 : await reader.GetFieldValueAsync<int>(27),// int codVendedor,

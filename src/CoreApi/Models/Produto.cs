@@ -246,6 +246,7 @@ namespace CoreApi.Models
             List<Produto> produtos = new List<Produto>();
             using (reader)
             {
+                int iBarcode = Enumerable.Range(0, reader.FieldCount).FirstOrDefault(i => reader.GetName(i).Equals("barcode", StringComparison.OrdinalIgnoreCase), -1);
                 if (Program.AppConfiguration.Sistema.Equals(1) || Program.AppConfiguration.Sistema.Equals(3))
                 {
                     while (await reader.ReadAsync())
@@ -253,7 +254,7 @@ namespace CoreApi.Models
                         produtos.Add(
                                 new Produto
                                 (
-                                    "",
+                                    iBarcode < 0 || await reader.IsDBNullAsync(iBarcode) ? "" : await reader.GetFieldValueAsync<string>(iBarcode),
                                     Convert.ToString(await reader.GetFieldValueAsync<decimal>(reader.GetOrdinal("id"))),
                                     await reader.GetFieldValueAsync<string>(reader.GetOrdinal("descricao")),
                                     (float)await reader.GetFieldValueAsync<decimal>(reader.GetOrdinal("preco")),
@@ -270,7 +271,7 @@ namespace CoreApi.Models
                         produtos.Add(
                                 new Produto
                                 (
-                                    "",
+                                    iBarcode < 0 || await reader.IsDBNullAsync(iBarcode) ? "" : await reader.GetFieldValueAsync<string>(iBarcode),
                                     Convert.ToString(await reader.GetFieldValueAsync<int>(reader.GetOrdinal("id"))),
                                     await reader.GetFieldValueAsync<string>(reader.GetOrdinal("descricao")),
                                     (float)await reader.GetFieldValueAsync<decimal>(reader.GetOrdinal("preco")),

@@ -420,7 +420,7 @@ public class ComandaItens
 							(await reader.IsDBNullAsync(8) ? "" : await reader.GetFieldValueAsync<string>(8)),
 							(await reader.IsDBNullAsync(9) ? "" : await reader.GetFieldValueAsync<string>(9)),
 							(await reader.IsDBNullAsync(10) ? "" : await reader.GetFieldValueAsync<string>(10)),
-							(await reader.IsDBNullAsync(11) ? 0 : 0),
+							(await reader.IsDBNullAsync(11) ? 0 : await reader.GetFieldValueAsync<int>(11)),
 							(await reader.IsDBNullAsync(12) ? "" : await reader.GetFieldValueAsync<string>(12)),
 							(await reader.IsDBNullAsync(13) ? 0 : await reader.GetFieldValueAsync<int>(13)),
 							(await reader.IsDBNullAsync(14) ? 0 : await reader.GetFieldValueAsync<int>(14)),
