@@ -232,8 +232,6 @@ namespace CoreApi.Models
 
                 await MarcaRequisicao(Context, reqComanda, "S", true, comanda);
 
-                await Context.DisposeAsync();
-
                 return true;
             }
             catch (Exception ex) when (!commitou)
@@ -242,8 +240,6 @@ namespace CoreApi.Models
                 Console.Error.WriteLine(ex);
 
                 await MarcaRequisicao(Context, reqComanda, "N", false, comanda);
-
-                await Context.DisposeAsync();
 
                 if (ex is FbException)
                 {
