@@ -24,7 +24,7 @@ namespace CoreApi.Controllers
         {
             if ("<API_KEY>".Equals(value?.Key))
             {
-                List<ArqRede> view = new List<ArqRede>();
+                List<ArqRede> arquivosRede = new List<ArqRede>();
                 string caminhoRede = appConfiguration.Value.DiretorioRede;
 
                 try
@@ -36,7 +36,7 @@ namespace CoreApi.Controllers
                     foreach (var file in arquivos)
                     {
                         if (!file.Name.StartsWith(".."))
-                            view.Add(new ArqRede(file.Name, file.FullName));
+                            arquivosRede.Add(new ArqRede(file.Name, file.FullName));
                     }
                 }
                 catch (Exception ex)
@@ -44,7 +44,7 @@ namespace CoreApi.Controllers
                     Console.WriteLine(ex.Message);
                 }
 
-                return view;
+                return arquivosRede;
             }
             return null;
         }

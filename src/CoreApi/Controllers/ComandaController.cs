@@ -92,7 +92,7 @@ namespace CoreApi.Controllers
 
         [HttpGet("ComandaIdByTag/{tag}")]
         [Authorize(Roles = "app,developer")]
-        public async Task<Comanda.RetComandaIdbyTag> ComandaIdByTag(string tag)
+        public async Task<Comanda.RetComandaIdByTag> ComandaIdByTag(string tag)
         {
             Comanda cmd = new Comanda();
             var cmds = await cmd.ComandaIdByTag(tag);
@@ -165,7 +165,7 @@ namespace CoreApi.Controllers
     [HttpPost]
         [Authorize(Roles = "app,developer")]
         [PermiteRelerCorpoAttribute]
-        public async Task<ActionResult<bool>> PostComanda([FromBody] PostComandaComandaParameters pc)
+        public async Task<ActionResult<bool>> PostComanda([FromBody] PostComandaParameters pc)
         {
             if (pc == null || pc.Cmd == null || pc.Cmdi == null || !ModelState.IsValid)
             {
@@ -195,7 +195,7 @@ namespace CoreApi.Controllers
         }
 
     [BindProperties]
-    public class PostComandaComandaParameters
+    public class PostComandaParameters
     {
       public Comanda Cmd { get; set; }
       public ComandaItens[] Cmdi { get; set; }

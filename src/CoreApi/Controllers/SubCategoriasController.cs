@@ -10,19 +10,19 @@ namespace CoreApi.Controllers
     {
         [HttpGet]
         [Authorize(Roles = "app,developer")]
-        public async Task<IEnumerable<Models.SubCategoria>> Get()
+        public async Task<IEnumerable<SubCategoria>> Get()
         {
-            SubCategoria categoria = new();
-            var result = await categoria.CarregaSubCategorias();
+            SubCategoria subCategoria = new();
+            var result = await subCategoria.CarregaSubCategorias();
             return result;
         }
 
         [HttpGet("GetByLocalEstoque/{id}")]
         [Authorize(Roles = "app,developer")]
-        public async Task<IEnumerable<Models.SubCategoria>> GetCategoriasByLocalEstoque(int id)
+        public async Task<IEnumerable<SubCategoria>> GetSubCategoriasByLocalEstoque(int id)
         {
-            SubCategoria provider = new();
-            var result = await provider.CarregaSubCategoriasByLocalEStoque(id);
+            SubCategoria subCategoria = new();
+            var result = await subCategoria.CarregaSubCategoriasByLocalEstoque(id);
             return result;
             
         }

@@ -154,22 +154,22 @@ namespace CoreApi.Models
                             cmdFb.Parameters.Clear();
                             cmdFb.Parameters.AddWithValue("@id", comanda.Id);
 
-                            var itensClass = new ComandaItens();
+                            var itens = new ComandaItens();
 
                             Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + " Iniciando Gravação dos Itens Comanda Número[" + comanda.Numero.ToString() + "] - ID[" + comanda.Id.ToString() + "]");
 
-                            await itensClass.InsereTodosItensComanda(comandaItens.ToArray(), ft);
+                            await itens.InsereTodosItensComanda(comandaItens.ToArray(), ft);
 
                             Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + " Finalizou Gravação dos Itens Comanda Número[" + comanda.Numero.ToString() + "] - ID[" + comanda.Id.ToString() + "]");
 
 
-                            var SubTotal = comanda.SubTotal;
+                            var subTotal = comanda.SubTotal;
 
                             if (Program.AppConfiguration.Sistema.Equals(4))
                             {
                                 cmdFb.CommandText = "select coalesce(sum(valor_total),0) from comanda_itens where cmd_id = @id and ((flag_c<>'*') or (flag_c is null)) ;";
                                 var objSubTotal = await cmdFb.ExecuteScalarAsync();
-                                SubTotal = (float)(decimal)objSubTotal;
+                                subTotal = (float)(decimal)objSubTotal;
                             }
 
                             if (Program.AppConfiguration.Sistema.Equals(1) || Program.AppConfiguration.Sistema.Equals(3))
@@ -185,7 +185,7 @@ namespace CoreApi.Models
                                 cmdFb.CommandText = "UPDATE COMANDA_CAB set subtotal = @subtotal, valor_total = @subtotal WHERE cmd_id = @id; ";
                             }
 
-                            cmdFb.Parameters.AddWithValue("@subtotal", SubTotal);
+                            cmdFb.Parameters.AddWithValue("@subtotal", subTotal);
 
                             if (Program.AppConfiguration.Sistema.Equals(2))
                             {
@@ -796,14 +796,14 @@ namespace CoreApi.Models
             }
         }
 
-        public struct RetComandaIdbyTag
+        public struct RetComandaIdByTag
         {
             public int id;
             public int numero;
             public string travada;
         }
 
-        public async Task<RetComandaIdbyTag> ComandaIdByTag(string tag)
+        public async Task<RetComandaIdByTag> ComandaIdByTag(string tag)
         {
             Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + "[ComandaIdByTag(int numero)] Buscando ID da Comanda TAG Número[" + tag + "]");
 
@@ -818,7 +818,7 @@ namespace CoreApi.Models
                 }
             }
 
-            RetComandaIdbyTag ret;
+            RetComandaIdByTag ret;
             ret.id = 0;
             ret.numero = 0;
             ret.travada = "";
@@ -1066,7 +1066,7 @@ namespace CoreApi.Models
         
         private async Task<List<Comanda>> ReadAllAsync(DbDataReader reader)
         {
-            var posts = new List<Comanda>();
+            var comandas = new List<Comanda>();
 
             using (reader)
             {
@@ -1075,7 +1075,7 @@ namespace CoreApi.Models
                 {
                     while (await reader.ReadAsync())
                     {
-                        var post = new Comanda(
+                        var comanda = new Comanda(
                         id: await reader.GetFieldValueAsync<int>(0),
                         numero: await reader.GetFieldValueAsync<int>(1),
                         data: await reader.GetFieldValueAsync<DateTime>(2),
@@ -1090,7 +1090,7 @@ namespace CoreApi.Models
                         idComandaPai: await reader.IsDBNullAsync(11) ? 0 : await reader.GetFieldValueAsync<int>(11),
                         numeroComandaPai: await reader.IsDBNullAsync(12) ? 0 : await reader.GetFieldValueAsync<int>(12),
                         mesa: null);
-                        posts.Add(post);
+                        comandas.Add(comanda);
                     }
 
                 }
@@ -1099,7 +1099,7 @@ namespace CoreApi.Models
 
                     while (await reader.ReadAsync())
                     {
-                        var post = new Comanda(
+                        var comanda = new Comanda(
                         id: await reader.GetFieldValueAsync<int>(0),
                         numero: await reader.GetFieldValueAsync<int>(1),
                         data: await reader.GetFieldValueAsync<DateTime>(2),
@@ -1114,11 +1114,11 @@ namespace CoreApi.Models
                         idComandaPai: await reader.IsDBNullAsync(11) ? 0 : await reader.GetFieldValueAsync<int>(11),
                         numeroComandaPai: await reader.IsDBNullAsync(12) ? 0 : await reader.GetFieldValueAsync<int>(12),
                         mesa: await reader.IsDBNullAsync(13) ? (int?)null : await reader.GetFieldValueAsync<int>(13));
-                        posts.Add(post);
+                        comandas.Add(comanda);
                     }
                 }
             }
-            return posts;
+            return comandas;
         }
     }
 }

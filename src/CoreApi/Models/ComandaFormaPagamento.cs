@@ -26,7 +26,7 @@ namespace CoreApi.Models
             Documento = documento;
         }
 
-        public async Task InsereFormasPagamentoComanda(ComandaFormaPagamento ComandaFormaPagamentos)
+        public async Task InsereFormasPagamentoComanda(ComandaFormaPagamento comandaFormaPagamento)
         {
             using (Conn conn = new Conn())
             {
@@ -41,17 +41,17 @@ namespace CoreApi.Models
                     }
                     cmdFb.CommandType = CommandType.Text;
                     cmdFb.Connection = conn.fbConnection;
-                    cmdFb.Parameters.AddWithValue("@id", ComandaFormaPagamentos.IdComanda);
-                    cmdFb.Parameters.AddWithValue("@idfinalizadora", ComandaFormaPagamentos.IdFormaPagamento);
-                    cmdFb.Parameters.AddWithValue("@valor", ComandaFormaPagamentos.Valor);
+                    cmdFb.Parameters.AddWithValue("@id", comandaFormaPagamento.IdComanda);
+                    cmdFb.Parameters.AddWithValue("@idfinalizadora", comandaFormaPagamento.IdFormaPagamento);
+                    cmdFb.Parameters.AddWithValue("@valor", comandaFormaPagamento.Valor);
                     if(Program.AppConfiguration.Sistema.Equals(1) || Program.AppConfiguration.Sistema.Equals(3)) {
                         cmdFb.Parameters.AddWithValue("@idItem", 1);
                         cmdFb.Parameters.AddWithValue("@documento","");
                     }
                     else
                     {
-                        cmdFb.Parameters.AddWithValue("@idItem", ComandaFormaPagamentos.IdItemFormaPagamento);
-                        cmdFb.Parameters.AddWithValue("@documento", ComandaFormaPagamentos.Documento);
+                        cmdFb.Parameters.AddWithValue("@idItem", comandaFormaPagamento.IdItemFormaPagamento);
+                        cmdFb.Parameters.AddWithValue("@documento", comandaFormaPagamento.Documento);
                     }
                     conn.fbConnection.Open();
                     await cmdFb.ExecuteNonQueryAsync();

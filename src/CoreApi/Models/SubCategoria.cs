@@ -36,9 +36,9 @@ namespace CoreApi.Models
             }
         }
 
-        public async Task<IEnumerable<SubCategoria>> CarregaSubCategoriasByLocalEStoque(int id)
+        public async Task<IEnumerable<SubCategoria>> CarregaSubCategoriasByLocalEstoque(int id)
         {
-            Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + " [CarregaSubCategoriasByLocalEStoque] Carregando subcategorias por Local Estoque IDLOCAL=" + id.ToString());
+            Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + " [CarregaSubCategoriasByLocalEstoque] Carregando subcategorias por Local Estoque IDLOCAL=" + id.ToString());
             using (var conn = new Conn())
             using (var cmdFb = conn.fbConnection.CreateCommand())
             {
