@@ -24,9 +24,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<Comanda>> Get()
         {
             Comanda cmd = new Comanda();
-            IEnumerable<Comanda> cmds = await cmd.CarregaComandas();
-
-            return cmds;
+            return await cmd.CarregaComandas();
         }
 
         [HttpGet("{id}/Item")]
@@ -34,9 +32,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<ComandaItens>> GetItensComandaById(int id)
         {
             ComandaItens cmdi = new ComandaItens();
-            IEnumerable<ComandaItens> cmdis = await cmdi.CarregaItensComanda(id);
-
-            return cmdis;
+            return await cmdi.CarregaItensComanda(id);
         }
 
     // GET api/comanda/5
@@ -45,9 +41,7 @@ namespace CoreApi.Controllers
     public async Task<IEnumerable<Comanda>> Get(int id)
         {
             Comanda cmd = new Comanda();
-            IEnumerable<Comanda> cmds = await cmd.CarregaComanda(id);
-
-            return cmds;
+            return await cmd.CarregaComanda(id);
         }
 
         [HttpGet("GetTravadas")]
@@ -55,9 +49,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<Comanda>> GetComandasTravadas()
         {
             Comanda cmd = new Comanda();
-            IEnumerable<Comanda> cmds = await cmd.CarregaComandasTravadas();
-
-            return cmds;
+            return await cmd.CarregaComandasTravadas();
         }
 
         [HttpGet("CarregaListaSMSNaoEnviados")]
@@ -65,9 +57,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<ComandaSMS>> CarregaListaSMSNaoEnviados()
         {
             ComandaSMS cmdSMS = new ComandaSMS();
-            var cmd = await cmdSMS.CarregaListaSMSNaoEnviados();
-
-            return cmd;
+            return await cmdSMS.CarregaListaSMSNaoEnviados();
         }
 
         [HttpGet("CarregaListaSMSEnviados")]
@@ -75,9 +65,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<ComandaSMS>> CarregaListaSMSEnviados()
         {
             ComandaSMS cmdSMS = new ComandaSMS();
-            var cmd = await cmdSMS.CarregaListaSMSEnviados();
-
-            return cmd;
+            return await cmdSMS.CarregaListaSMSEnviados();
         }
 
         [HttpGet("ComandaIdPeloNumero/{numero}")]
@@ -85,9 +73,7 @@ namespace CoreApi.Controllers
         public async Task<Comanda.RetComandaIdPeloNumero> ComandaIdPeloNumero(int numero)
         {
             Comanda cmd = new Comanda();
-            var cmds = await cmd.ComandaIdPeloNumero(numero);
-
-            return cmds;
+            return await cmd.ComandaIdPeloNumero(numero);
         }
 
         [HttpGet("ComandaIdByTag/{tag}")]
@@ -95,9 +81,7 @@ namespace CoreApi.Controllers
         public async Task<Comanda.RetComandaIdByTag> ComandaIdByTag(string tag)
         {
             Comanda cmd = new Comanda();
-            var cmds = await cmd.ComandaIdByTag(tag);
-
-            return cmds;
+            return await cmd.ComandaIdByTag(tag);
         }
 
 
@@ -106,9 +90,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<ComandaGrupo>> GetComandasGrupo(int idGrupo, int idComandaAtual)
         {
             ComandaGrupo grupo = new ComandaGrupo();
-            var grupos = await grupo.CarregaComandaGrupo(idGrupo, idComandaAtual);
-
-            return grupos;
+            return await grupo.CarregaComandaGrupo(idGrupo, idComandaAtual);
         }
 
         [HttpGet("Grupo/{idGrupo}")]
@@ -116,9 +98,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<Comanda>> GetComandasPeloGrupo(int idGrupo)
         {
             Comanda cmd = new Comanda();
-            var cmds = await cmd.CarregaComandaPeloGrupo(idGrupo);
-
-            return cmds;
+            return await cmd.CarregaComandaPeloGrupo(idGrupo);
         }
 
         [HttpGet("ComandasAbertas")]
@@ -126,9 +106,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<Comanda.RetComandasAbertas>> ComandasAbertas()
         {
             Comanda cmd = new Comanda();
-            var cmds = await cmd.ComandasAbertas();
-
-            return cmds;
+            return await cmd.ComandasAbertas();
         }
 
         [HttpGet("EntregaPorMesa/{mesa}")]
@@ -136,9 +114,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<Comanda>> EntregaPorMesa(int mesa)
         {
             Comanda cmd = new Comanda();
-            var cmds = await cmd.CarregaComandaPorMesa(mesa);
-
-            return cmds;
+            return await cmd.CarregaComandaPorMesa(mesa);
         }
 
         [HttpGet("EntregaPorTag/{tag}")]
@@ -146,9 +122,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<Comanda>> EntregaPorTag(String tag)
         {
             Comanda cmd = new Comanda();
-            var cmds = await cmd.CarregaComandaPorTagEntrega(tag);
-
-            return cmds;
+            return await cmd.CarregaComandaPorTagEntrega(tag);
         }
 
         [HttpGet("EntregaPorComandaId/{id}")]
@@ -156,9 +130,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<Comanda>> EntregaPorComandaId(int id)
         {
             Comanda cmd = new Comanda();
-            var cmds = await cmd.CarregaComandaPorComandaIdEntrega(id);
-
-            return cmds;
+            return await cmd.CarregaComandaPorComandaIdEntrega(id);
         }
 
     // POST api/comanda
@@ -184,9 +156,7 @@ namespace CoreApi.Controllers
             Comanda cmd = new Comanda();
             try
             {
-              bool retorno = await cmd.GravaComanda(pc.Cmd, pc.Cmdi);
-
-              return retorno;
+              return await cmd.GravaComanda(pc.Cmd, pc.Cmdi);
             }
             catch (RequisicaoEmProcessamentoException)
             {
@@ -255,8 +225,7 @@ namespace CoreApi.Controllers
         [Authorize(Roles = "app,developer")]
         public async Task<int> TravaComanda([FromBody] Comanda cmd)
         {
-            int retorno = await cmd.TravaComanda(cmd);
-            return retorno;
+            return await cmd.TravaComanda(cmd);
         }
 
         // POST api/comanda/TravaComandaById
@@ -264,8 +233,7 @@ namespace CoreApi.Controllers
         [Authorize(Roles = "app,developer")]
         public async Task<long> TravaComandaById(int id, string usuario, bool novaRequisicao)
         {
-            var retorno = await Comanda.TravaComandaById(id, usuario, novaRequisicao);
-            return retorno;
+            return await Comanda.TravaComandaById(id, usuario, novaRequisicao);
         }
 
   // POST api/comanda/DestravaComanda/id
@@ -321,8 +289,7 @@ namespace CoreApi.Controllers
         public async Task<bool> TransferirComanda([FromBody] TransferirComandaParameters tcp)
         {
             Comanda cmd = new Comanda();
-            bool retorno = await cmd.TransferirComanda(tcp.idComandaOld, tcp.idComandaNew, tcp.numeroNew);
-            return retorno;
+            return await cmd.TransferirComanda(tcp.idComandaOld, tcp.idComandaNew, tcp.numeroNew);
         }
 
         public class GravaSMSNFPParameters

@@ -16,17 +16,14 @@ namespace CoreApi.Controllers
         public async Task<Config> Get()
         {
             Config config = new Config();
-            Config configuracao = await config.CarregaConfig();
-
-            return configuracao;
+            return await config.CarregaConfig();
         }
         
         [HttpGet("LocalEstoque")]
         public async Task<IEnumerable<LocalEstoque>> CarregaLocaisEstoque()
         {
             LocalEstoque le = new LocalEstoque();
-            IEnumerable<LocalEstoque> lestoque = await le.CarregaLocalEstoque();
-            return lestoque;
+            return await le.CarregaLocalEstoque();
         }
     }
 }

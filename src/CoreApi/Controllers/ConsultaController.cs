@@ -30,9 +30,7 @@ namespace CoreApi.Controllers
       if ("CONSULTA_KEY_PLACEHOLDER".Equals(value?.Key))
       {
         Conn conn = new Conn();
-        Consulta cs = conn.GetConsulta(value.Empresa, value.Barcode);
-
-        return cs;
+        return conn.GetConsulta(value.Empresa, value.Barcode);
       }
       else
         return null;

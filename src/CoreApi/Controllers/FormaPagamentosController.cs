@@ -17,9 +17,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<FormaPagamento>> Get()
         {
             FormaPagamento fp = new FormaPagamento();
-            IEnumerable<FormaPagamento> formasPagamento = await fp.CarregaFormaPagamentos();
-
-            return formasPagamento;
+            return await fp.CarregaFormaPagamentos();
         }
 
         [HttpGet("Itens")]
@@ -27,8 +25,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<FormaPagamentoItem>> GetItens()
         {
             FormaPagamentoItem fpi = new FormaPagamentoItem();
-            IEnumerable<FormaPagamentoItem> formasPagamento = await fpi.CarregaItemFormaPagamentos();
-            return formasPagamento;
+            return await fpi.CarregaItemFormaPagamentos();
         }
     }
 }

@@ -15,9 +15,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<Produto>> Get()
         {
             Produto produto = new Produto();
-            IEnumerable<Produto> produtos = await produto.CarregaProdutos();
-
-            return produtos;
+            return await produto.CarregaProdutos();
         }
 
         [HttpGet("GetByLocalEstoque/{id}")]
@@ -25,9 +23,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<Produto>> GetProdutosByLocalEstoque(int id)
         {
             Produto produto = new Produto();
-            IEnumerable<Produto> produtos = await produto.CarregaProdutosByLocalEstoque(id);
-
-            return produtos;
+            return await produto.CarregaProdutosByLocalEstoque(id);
         }
 
         [HttpGet("GetById/{id}")]
@@ -35,9 +31,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<Produto>> GetProdutosById(long id)
         {
             Produto produto = new Produto();
-            IEnumerable<Produto> produtos = await produto.CarregaProdutosById(id);
-
-            return produtos;
+            return await produto.CarregaProdutosById(id);
         }
 
         [HttpGet("GetByCategoriaId/{categoria}")]
@@ -45,9 +39,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<Produto>> GetProdutosCategoria(int categoria)
         {
             Produto produto = new Produto();
-            IEnumerable<Produto> produtos = await produto.CarregaProdutosCategoria(categoria);
-
-            return produtos;
+            return await produto.CarregaProdutosCategoria(categoria);
         }
 
         [HttpGet("GetByDescricao/{pesquisa}")]
@@ -55,17 +47,14 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<Produto>> GetProdutosByDescricao(string pesquisa)
         {
             Produto produto = new Produto();
-            IEnumerable<Produto> produtos = await produto.CarregaProdutosByDescricao(pesquisa);
-
-            return produtos;
+            return await produto.CarregaProdutosByDescricao(pesquisa);
         }
 
         [HttpGet("GetStopVenda")]
         [Authorize(Roles = "app,developer")]
         public async Task<IEnumerable<int>> GetStopVendaProdutos()
         {
-            IEnumerable<int> stopVendaProdutos = await Produto.CarregaStopVendaProdutos();
-            return stopVendaProdutos;
+            return await Produto.CarregaStopVendaProdutos();
         }
 
     }

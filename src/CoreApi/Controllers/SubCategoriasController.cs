@@ -13,8 +13,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<SubCategoria>> Get()
         {
             SubCategoria subCategoria = new();
-            var result = await subCategoria.CarregaSubCategorias();
-            return result;
+            return await subCategoria.CarregaSubCategorias();
         }
 
         [HttpGet("GetByLocalEstoque/{id}")]
@@ -22,8 +21,7 @@ namespace CoreApi.Controllers
         public async Task<IEnumerable<SubCategoria>> GetSubCategoriasByLocalEstoque(int id)
         {
             SubCategoria subCategoria = new();
-            var result = await subCategoria.CarregaSubCategoriasByLocalEstoque(id);
-            return result;
+            return await subCategoria.CarregaSubCategoriasByLocalEstoque(id);
             
         }
     }

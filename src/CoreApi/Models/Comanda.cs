@@ -168,8 +168,7 @@ namespace CoreApi.Models
                             if (Program.AppConfiguration.Sistema.Equals(4))
                             {
                                 cmdFb.CommandText = "select coalesce(sum(valor_total),0) from comanda_itens where cmd_id = @id and ((flag_c<>'*') or (flag_c is null)) ;";
-                                var objSubTotal = await cmdFb.ExecuteScalarAsync();
-                                subTotal = (float)(decimal)objSubTotal;
+                                subTotal = (float)(decimal)await cmdFb.ExecuteScalarAsync();
                             }
 
                             if (Program.AppConfiguration.Sistema.Equals(1) || Program.AppConfiguration.Sistema.Equals(3))
@@ -354,8 +353,7 @@ namespace CoreApi.Models
 
                 if(!comanda.Id.Equals(0))
                 {
-                    var aff = await cmdFb.ExecuteNonQueryAsync();
-                    return aff;
+                    return await cmdFb.ExecuteNonQueryAsync();
                 }
                 else
                 {
@@ -602,8 +600,7 @@ namespace CoreApi.Models
                                 cmdFb.Parameters.Clear();
 
                                 cmdFb.Parameters.AddWithValue("@idNew", idComandaNew);
-                                var objOrdem = await cmdFb.ExecuteScalarAsync();
-                                int ordem = (int)objOrdem;
+                                int ordem = (int)await cmdFb.ExecuteScalarAsync();
 
                                 int produto_id_ref = 0;
 
@@ -677,9 +674,7 @@ namespace CoreApi.Models
                 cmdFb.Connection = conn.fbConnection;
                 conn.fbConnection.Open();
 
-                var fdr = await cmdFb.ExecuteReaderAsync();
-
-                return await ReadAllAsync(fdr);
+                return await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
             }
         }
 
@@ -701,9 +696,7 @@ namespace CoreApi.Models
                 cmdFb.Connection = conn.fbConnection;
                 conn.fbConnection.Open();
 
-                var fdr = await cmdFb.ExecuteReaderAsync();
-
-                return await ReadAllAsync(fdr);
+                return await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
             }
         }
 
@@ -729,9 +722,7 @@ namespace CoreApi.Models
 
                 conn.fbConnection.Open();
 
-                var fdr = await cmdFb.ExecuteReaderAsync();
-
-                return await ReadAllAsync(fdr);
+                return await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
             }
         }
 
@@ -919,10 +910,7 @@ namespace CoreApi.Models
 
                 conn.fbConnection.Open();
 
-                var fdr = await cmdFb.ExecuteReaderAsync();
-
-
-                return await ReadAllAsync(fdr);
+                return await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
             }
         }
 
@@ -968,9 +956,7 @@ namespace CoreApi.Models
 
                 conn.fbConnection.Open();
 
-                var fdr = await cmdFb.ExecuteReaderAsync();
-
-                return await ReadAllAsync(fdr);
+                return await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
             }
         }
 
@@ -1021,8 +1007,7 @@ namespace CoreApi.Models
 
                 conn.fbConnection.Open();
 
-                var objTotal = await cmdFb.ExecuteScalarAsync();
-                return Convert.ToInt32(objTotal) > 0;
+                return Convert.ToInt32(await cmdFb.ExecuteScalarAsync()) > 0;
             }
         }
 

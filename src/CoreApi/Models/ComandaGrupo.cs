@@ -39,8 +39,7 @@ namespace CoreApi.Models
                     cmdFb.Parameters.AddWithValue("@id", idGrupo);
                     cmdFb.Parameters.AddWithValue("@idatual", idComandaAtual);
                     conn.fbConnection.Open();
-                    var resultado = await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
-                    return resultado;
+                    return await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
                 }
             }
         }

@@ -105,8 +105,7 @@ public class ComandaItens
 				cmdFb.CommandText = "select coalesce(max(movincr),0) from COMANDA_ITENS where cmd_id = @idCmd ";
 				cmdFb.Parameters.Clear();
 				cmdFb.Parameters.AddWithValue("@idCmd", comandaItens[0].IdComanda);
-				object result = await cmdFb.ExecuteScalarAsync();
-				ordem = (Int32) result;
+				ordem = (Int32) await cmdFb.ExecuteScalarAsync();
 				break;
 		}
 		
@@ -293,9 +292,7 @@ public class ComandaItens
 		conn.fbConnection.Open();
         
 		using DbDataReader reader = await cmdFb.ExecuteReaderAsync();
-		var comandaItens = await ReadAllAsync(reader);
-		
-		return comandaItens;
+		return await ReadAllAsync(reader);
     }
 	
 	public async Task AtualizaStatusEntrega(int idComanda, int idItem, string status, string obsEntrega)

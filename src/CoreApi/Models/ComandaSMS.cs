@@ -53,8 +53,7 @@ namespace CoreApi.Models
                     cmdFb.Connection = conn.fbConnection;
                     conn.fbConnection.Open();
 
-                    List<ComandaSMS> t = await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
-                    return t;
+                    return await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
                 }
              }
         }
@@ -74,8 +73,7 @@ namespace CoreApi.Models
                     cmdFb.Connection = conn.fbConnection;
                     conn.fbConnection.Open();
 
-                    List<ComandaSMS> t = await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
-                    return t;
+                    return await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
                 }
              }
         }

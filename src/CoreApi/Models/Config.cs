@@ -97,8 +97,7 @@ namespace CoreApi.Models
 
                         conn.fbConnection.Open();
 
-                        Config t = await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
-                        return t;
+                        return await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
                     }
                 }
             }

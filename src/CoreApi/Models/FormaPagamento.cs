@@ -44,8 +44,7 @@ namespace CoreApi.Models
 
                     conn.fbConnection.Open();
 
-                    List<FormaPagamento> t = await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
-                    return t;
+                    return await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
                 }
             }
         }

@@ -48,8 +48,7 @@ namespace CoreApi.Models
 
                     conn.fbConnection.Open();
 
-                    List<FormaPagamentoItem> t = await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
-                    return t;
+                    return await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
                 }
             }
         }

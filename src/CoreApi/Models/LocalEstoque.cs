@@ -49,8 +49,7 @@ namespace CoreApi.Models
 
                     conn.fbConnection.Open();
 
-                    List<LocalEstoque> t = await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
-                    return t;
+                    return await ReadAllAsync(await cmdFb.ExecuteReaderAsync());
                 }
              }
         }
