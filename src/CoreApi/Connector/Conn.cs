@@ -19,7 +19,7 @@ namespace CoreApi.Connector
             fbConnection.Close();
         }
 
-        public CoreApi.Models.Consulta GetConsulta(int Empresa,string Barcode)
+        public Consulta GetConsulta(int Empresa,string Barcode)
         {
             string codigo = string.Empty;
             string descricao = string.Empty;
@@ -59,9 +59,9 @@ namespace CoreApi.Connector
             return new Consulta(codigo, descricao, preco, estoque);
         }
 
-        public List<CoreApi.Models.Produto> GetProdutos(int Empresa)
+        public List<Produto> GetProdutos(int Empresa)
         {
-            var result = new List<CoreApi.Models.Produto>();
+            var result = new List<Produto>();
             using (FbConnection fbConnection = new FbConnection(this.connectionString))
             {
                 using (FbCommand fbCommand = fbConnection.CreateCommand())
@@ -74,22 +74,15 @@ namespace CoreApi.Connector
                     fbConnection.Open();
                     using (FbDataReader reader = fbCommand.ExecuteReader())
                     {
-                        try
+                        while (reader.Read())
                         {
-                            while (reader.Read())
-                            {
-                                result.Add(new CoreApi.Models.Produto(reader.GetString(reader.GetOrdinal("barcode")),
-                                                          reader.GetString(reader.GetOrdinal("codigo")),
-                                                          reader.GetString(reader.GetOrdinal("descricao")),
-                                                          0,
-                                                          reader.GetInt32(reader.GetOrdinal("idgrupo")),
-                                                          reader.GetInt32(reader.GetOrdinal("idsubgrupo"))
-                                                          ));
-                            }
-                        }
-                        catch
-                        {
-                            throw;
+                            result.Add(new Produto(reader.GetString(reader.GetOrdinal("barcode")),
+                                                      reader.GetString(reader.GetOrdinal("codigo")),
+                                                      reader.GetString(reader.GetOrdinal("descricao")),
+                                                      0,
+                                                      reader.GetInt32(reader.GetOrdinal("idgrupo")),
+                                                      reader.GetInt32(reader.GetOrdinal("idsubgrupo"))
+                                                      ));
                         }
                     }
                     fbConnection.Close();

@@ -136,7 +136,7 @@ namespace CoreApi.Controllers
     // POST api/comanda
     [HttpPost]
         [Authorize(Roles = "app,developer")]
-        [PermiteRelerCorpoAttribute]
+        [PermiteRelerCorpo]
         public async Task<ActionResult<bool>> PostComanda([FromBody] PostComandaParameters pc)
         {
             if (pc == null || pc.Cmd == null || pc.Cmdi == null || !ModelState.IsValid)

@@ -158,7 +158,7 @@ namespace CoreApi.Models
 
                             Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + " Iniciando Gravação dos Itens Comanda Número[" + comanda.Numero.ToString() + "] - ID[" + comanda.Id.ToString() + "]");
 
-                            await itens.InsereTodosItensComanda(comandaItens.ToArray(), ft);
+                            await itens.InsereTodosItensComanda(comandaItens, ft);
 
                             Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + " Finalizou Gravação dos Itens Comanda Número[" + comanda.Numero.ToString() + "] - ID[" + comanda.Id.ToString() + "]");
 
@@ -367,58 +367,51 @@ namespace CoreApi.Models
         public static async Task<long> TravaComandaById(int id, string usuario, bool novaRequisicao)
         {
             Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + " Travando Comanda ID[" + id.ToString() + "]");
-            try
+            using (Conn conn = new Conn())
+            using (var cmdFb = conn.fbConnection.CreateCommand())
             {
-                using (Conn conn = new Conn())
-                using (var cmdFb = conn.fbConnection.CreateCommand())
+                if (Program.AppConfiguration.Sistema.Equals(1) || Program.AppConfiguration.Sistema.Equals(3))
                 {
-                    if (Program.AppConfiguration.Sistema.Equals(1) || Program.AppConfiguration.Sistema.Equals(3))
-                    {
-                        cmdFb.CommandText = "UPDATE TB_PVENDA_DAVPED set pre_md5 = @usuario where pre_id = @id  and ((pre_flag_p<>'*') or (pre_flag_p is null)) and  ((pre_flag_c<>'*') or (pre_flag_c is null));";
-                    }
-                    else
-                    {
-                        cmdFb.CommandText = "UPDATE COMANDA_CAB SET FLAG_USU = @usuario where cmd_id = @id and ((flag_p<>'*') or (flag_p is null)) and  ((flag_c<>'*') or (flag_c is null)) and ((fat_antec<>'S') or (fat_antec is null)); ";
-                    }
-
-                    cmdFb.CommandType = System.Data.CommandType.Text;
-                    cmdFb.Connection = conn.fbConnection;
-
-                    cmdFb.Parameters.Clear();
-                    cmdFb.Parameters.AddWithValue("@id", id);
-                    if (Program.AppConfiguration.Sistema.Equals(1) || Program.AppConfiguration.Sistema.Equals(3))
-                    {
-                        cmdFb.Parameters.AddWithValue("@usuario", "USU" + usuario.ToString().PadLeft(2,'0'));
-                    }
-                    else
-                    {
-                        cmdFb.Parameters.AddWithValue("@usuario", usuario.ToString());
-                    }
-                    
-
-                    conn.fbConnection.Open();
-
-                    await cmdFb.ExecuteNonQueryAsync();
-
+                    cmdFb.CommandText = "UPDATE TB_PVENDA_DAVPED set pre_md5 = @usuario where pre_id = @id  and ((pre_flag_p<>'*') or (pre_flag_p is null)) and  ((pre_flag_c<>'*') or (pre_flag_c is null));";
+                }
+                else
+                {
+                    cmdFb.CommandText = "UPDATE COMANDA_CAB SET FLAG_USU = @usuario where cmd_id = @id and ((flag_p<>'*') or (flag_p is null)) and  ((flag_c<>'*') or (flag_c is null)) and ((fat_antec<>'S') or (fat_antec is null)); ";
                 }
 
-                if (novaRequisicao)
+                cmdFb.CommandType = System.Data.CommandType.Text;
+                cmdFb.Connection = conn.fbConnection;
+
+                cmdFb.Parameters.Clear();
+                cmdFb.Parameters.AddWithValue("@id", id);
+                if (Program.AppConfiguration.Sistema.Equals(1) || Program.AppConfiguration.Sistema.Equals(3))
                 {
-                    using (SQLiteDbContext Context = new SQLiteDbContext())
-                    {
-                        var req = new Requisicoes();
-                        req.Executada = "N";
-                        Context.Requisicoes.Add(req);
-                        await Context.SaveChangesAsync();
-                        return req.Id;
-                    }
+                    cmdFb.Parameters.AddWithValue("@usuario", "USU" + usuario.PadLeft(2,'0'));
                 }
-                return 0;             
+                else
+                {
+                    cmdFb.Parameters.AddWithValue("@usuario", usuario);
+                }
+                
+
+                conn.fbConnection.Open();
+
+                await cmdFb.ExecuteNonQueryAsync();
+
             }
-            catch
+
+            if (novaRequisicao)
             {
-                throw;
+                using (SQLiteDbContext Context = new SQLiteDbContext())
+                {
+                    var req = new Requisicoes();
+                    req.Executada = "N";
+                    Context.Requisicoes.Add(req);
+                    await Context.SaveChangesAsync();
+                    return req.Id;
+                }
             }
+            return 0;             
         }
 
         public async Task DestravaComanda(int id, long idRequisicao)

@@ -148,7 +148,7 @@ namespace CoreApi.Models
                             await reader.GetFieldValueAsync<int>(1),
                             await reader.GetFieldValueAsync<int>(2),
                             await reader.GetFieldValueAsync<int>(3),
-                            Convert.ToDecimal(await reader.GetFieldValueAsync<decimal>(4)),
+                            await reader.GetFieldValueAsync<decimal>(4),
                             await reader.GetFieldValueAsync<string>(5)
                             ));
                     }

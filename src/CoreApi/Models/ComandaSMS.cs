@@ -91,8 +91,8 @@ namespace CoreApi.Models
                         await reader.GetFieldValueAsync<DateTime>(1),
                         await reader.IsDBNullAsync(2) ? "" : await reader.GetFieldValueAsync<string>(2),
                         await reader.GetFieldValueAsync<string>(3),
-                        await reader.IsDBNullAsync(4) ? false : (await reader.GetFieldValueAsync<string>(4) == "S") ? true : false,
-                        (await reader.GetFieldValueAsync<string>(5) == "S") ? true : false
+                        await reader.IsDBNullAsync(4) ? false : await reader.GetFieldValueAsync<string>(4) == "S",
+                        await reader.GetFieldValueAsync<string>(5) == "S"
                         ));
                 }
             };

@@ -34,7 +34,7 @@ namespace CoreApi.Models
         public async Task<IEnumerable<Produto>> CarregaProdutos()
         {
             Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + " [CarregaProdutos] Carregando produtos geral");
-            using (Conn conn = new Connector.Conn())
+            using (Conn conn = new Conn())
             {
                 using (FbCommand cmdFb = conn.fbConnection.CreateCommand())
                 {
@@ -75,7 +75,7 @@ namespace CoreApi.Models
         public async Task<IEnumerable<Produto>> CarregaProdutosByLocalEstoque(int id)
         {
             Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + " [CarregaProdutosByLocalEstoque] Carregando produtos por Local Estoque IDLOCAL=" + id);
-            using (Conn conn = new Connector.Conn())
+            using (Conn conn = new Conn())
             {
                 using (FbCommand cmdFb = conn.fbConnection.CreateCommand())
                 {
@@ -118,7 +118,7 @@ namespace CoreApi.Models
         public async Task<IEnumerable<Produto>> CarregaProdutosById(long id)
         {
             Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + " [CarregaProdutosById] Carregando produtos por Id ID=" + id);
-            using (Conn conn = new Connector.Conn())
+            using (Conn conn = new Conn())
             {
                 using (FbCommand cmdFb = conn.fbConnection.CreateCommand())
                 {
@@ -160,7 +160,7 @@ namespace CoreApi.Models
         public async Task<IEnumerable<Produto>> CarregaProdutosCategoria(int categoria_id)
         {
             Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + " [CarregaProdutosCategoria] Carregando produtos por categoria ID=" + categoria_id);
-            using (Conn conn = new Connector.Conn())
+            using (Conn conn = new Conn())
             {
                 using (FbCommand cmdFb = conn.fbConnection.CreateCommand())
                 {
@@ -202,7 +202,7 @@ namespace CoreApi.Models
         public async Task<IEnumerable<Produto>> CarregaProdutosByDescricao(string pesquisa)
         {
             Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + " [CarregaProdutosByDescricao] Carregando produtos por descrição Chave=" + pesquisa);
-            using (Conn conn = new Connector.Conn())
+            using (Conn conn = new Conn())
             {
                 using (FbCommand cmdFb = conn.fbConnection.CreateCommand())
                 {
@@ -288,7 +288,7 @@ namespace CoreApi.Models
         {
             List<int> produtos = new List<int>();
             Console.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff") + " [CarregaStopVendaProdutos] Carregando produtos proibidos de vender");
-            using (Conn conn = new Connector.Conn())
+            using (Conn conn = new Conn())
             {
                 using (FbCommand cmdFb = conn.fbConnection.CreateCommand())
                 {
