@@ -18,8 +18,8 @@ namespace CoreApi.Controllers
         [Route("api/Compatibilidade")]
         public object GetCompatibilidade()
         {
-          const int repKey = 2;
-          const int appKeyMinima = repKey;
+          const int repKey = Compatibilidade.VersaoCompatApi;
+          const int appKeyMinima = Compatibilidade.VersaoAppExigida;
           
           return new { repKey, appKeyMinima };
         }

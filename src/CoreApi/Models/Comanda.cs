@@ -940,7 +940,7 @@ namespace CoreApi.Models
             using (Conn conn = new Conn())
             using (var cmdFb = conn.fbConnection.CreateCommand())
             {
-                cmdFb.CommandText = "SELECT cc.cmd_id,cc.numero,cc.data,cc.vdd_codigo,cc.cli_codigo,cc.subtotal,cc.desconto,cc.valor_total,  cc.flag_c,cc.flag_p,cc.flag_usu,cc.cmd_id_ref,ccPai.numero as numeropai,cc.mesa FROM COMANDA_CAB cc LEFT JOIN COMANDA_CAB ccPai on ccPai.cmd_id = cc.cmd_id_ref WHERE cc.mesa = @mesa and ((cc.flag_p<>'*') or (cc.flag_p is null)) and  ((cc.flag_c<>'*') or (cc.flag_c is null)) and ((cc.fat_antec<>'S') or (cc.fat_antec is null)) and exists (select 1 from COMANDA_ITENS ci where ci.cmd_id = cc.cmd_id and ci.STATUS_COZ IN ('Pronto', 'Nao Entregue')) order by cc.numero;";
+                cmdFb.CommandText = "SELECT cc.cmd_id,cc.numero,cc.data,cc.vdd_codigo,cc.cli_codigo,cc.subtotal,cc.desconto,cc.valor_total,  cc.flag_c,cc.flag_p,cc.flag_usu,cc.cmd_id_ref,ccPai.numero as numeropai,cc.mesa FROM COMANDA_CAB cc LEFT JOIN COMANDA_CAB ccPai on ccPai.cmd_id = cc.cmd_id_ref WHERE cc.mesa = @mesa and ((cc.flag_p<>'*') or (cc.flag_p is null)) and  ((cc.flag_c<>'*') or (cc.flag_c is null)) and ((cc.fat_antec<>'S') or (cc.fat_antec is null)) and exists (select 1 from COMANDA_ITENS ci where ci.cmd_id = cc.cmd_id and ci.STATUS_COZ IN " + ComandaItens.StatusCozAguardandoEntrega + ") order by cc.numero;";
                 cmdFb.CommandType = System.Data.CommandType.Text;
                 cmdFb.Connection = conn.fbConnection;
 
@@ -991,7 +991,7 @@ namespace CoreApi.Models
             using (Conn conn = new Conn())
             using (var cmdFb = conn.fbConnection.CreateCommand())
             {
-                cmdFb.CommandText = "select count(*) from COMANDA_ITENS where cmd_id = @id and STATUS_COZ IN ('Pronto', 'Nao Entregue');";
+                cmdFb.CommandText = "select count(*) from COMANDA_ITENS where cmd_id = @id and STATUS_COZ IN " + ComandaItens.StatusCozAguardandoEntrega + ";";
                 cmdFb.CommandType = System.Data.CommandType.Text;
                 cmdFb.Connection = conn.fbConnection;
 

@@ -357,7 +357,7 @@ public class ComandaItens
 		cmdFb.Connection = conn.fbConnection;
 		
 		// Atualiza apenas os itens em Pronto ou Nao Entregue (não toca em itens em cozinha/preparo/entregue)
-		cmdFb.CommandText = "UPDATE COMANDA_ITENS SET STATUS_COZ = @status, OBS_ENTREGA = @obs WHERE cmd_id = @id AND STATUS_COZ IN ('Pronto', 'Nao Entregue');";
+		cmdFb.CommandText = "UPDATE COMANDA_ITENS SET STATUS_COZ = @status, OBS_ENTREGA = @obs WHERE cmd_id = @id AND STATUS_COZ IN " + StatusCozAguardandoEntrega + ";";
 
 		cmdFb.Parameters.Clear();
 		cmdFb.Parameters.AddWithValue("@status", statusGravar);
